@@ -1,0 +1,10 @@
+namespace Weltelin.Engine.ServicoCliente
+{
+    public class EngServicoFactory
+    {
+        public static IEngServicoCliente Create()
+        {
+            return new EngServicoClienteHttp();
+        }
+    }
+}
