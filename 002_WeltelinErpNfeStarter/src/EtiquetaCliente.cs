@@ -34,7 +34,7 @@ namespace Weltelin.ERP.NFE.Starter
             objDataSource.DataSource = retorno.DataSetAssociado; ;
 
             //Ajusta o escalonamento das fontes
-            Telerik.Reporting.Report report = Utils.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaCliente.trdx");
+            Telerik.Reporting.Report report = EtiquetaCorreios.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaCliente.trdx");
             float larguraFolha = Convert.ToSingle(dr["etq_folha_largura"]);
             float alturaFolha = Convert.ToSingle(dr["etq_folha_altura"]);
             float tamanhoFonte = Convert.ToSingle(dr["etq_fonte_tamanho"]);

@@ -105,8 +105,8 @@ namespace Weltelin.ERP.NFE.Starter
                 {
                     store.Open(OpenFlags.OpenExistingOnly);
                     var tupleCertPJ = CertUtils.ObterCertificado(certificado, store, false);
-                    var certificadoPessoaJuridica = tupleCertPJ.cert;
-                    var certNumeroSerie = tupleCertPJ.certNumeroSerie;
+                    var certificadoPessoaJuridica = tupleCertPJ.certificado;
+                    var certNumeroSerie = tupleCertPJ.certificado.SerialNumber;
 
                     XmlDocument xmlDocumentPJ = new XmlDocument();
                     xmlDocumentPJ.PreserveWhitespace = false;
@@ -133,8 +133,8 @@ namespace Weltelin.ERP.NFE.Starter
             {
                 store.Open(OpenFlags.OpenExistingOnly);
                 var tupleCert = CertUtils.ObterCertificado(certificado, store, true);
-                var cert = tupleCert.cert;
-                var certNumeroSerie = tupleCert.certNumeroSerie;
+                var cert = tupleCert.certificado;
+                var certNumeroSerie = tupleCert.certificado.SerialNumber;
 
                 switch (layout)
                 {
@@ -182,8 +182,8 @@ namespace Weltelin.ERP.NFE.Starter
             {
                 store.Open(OpenFlags.OpenExistingOnly);
                 var tupleCert = CertUtils.ObterCertificado(certificado, store, false);
-                var cert = tupleCert.cert;
-                var certNumeroSerie = tupleCert.certNumeroSerie;
+                var cert = tupleCert.certificado;
+                var certNumeroSerie = tupleCert.certificado.SerialNumber;
 
                 switch (layout)
                 {
@@ -249,8 +249,8 @@ namespace Weltelin.ERP.NFE.Starter
                 {
                     store.Open(OpenFlags.OpenExistingOnly);
                     var tupleCert = CertUtils.ObterCertificado(certificado, store, false);
-                    var cert = tupleCert.cert;
-                    var certNumeroSerie = tupleCert.certNumeroSerie;
+                    var cert = tupleCert.certificado;
+                    var certNumeroSerie = tupleCert.certificado.SerialNumber;
 
                     danfeImagem = Utils.ObterDANFSe(id, idElemento, cert);
                     store.Close();
@@ -518,7 +518,7 @@ namespace Weltelin.ERP.NFE.Starter
 
             var Rps = new NFSePostRequest
             {
-                DpsXmlGZipB64 = Convert.ToBase64String(Utils.GZipCompress(xmlConteudo))
+                DpsXmlGZipB64 = Convert.ToBase64String(CertUtils.GZipCompress(xmlConteudo))
             };
 
             string serializado = JsonSerializer.Serialize(Rps);

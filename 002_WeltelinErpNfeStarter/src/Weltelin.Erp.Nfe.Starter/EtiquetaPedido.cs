@@ -39,7 +39,7 @@ namespace Weltelin.ERP.NFE.Starter
             Telerik.Reporting.ObjectDataSource dataSource = new Telerik.Reporting.ObjectDataSource();
             dataSource.DataSource = retorno.DataSetAssociado;
             
-            Telerik.Reporting.Report report = Utils.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaPedido.trdx");
+            Telerik.Reporting.Report report = EtiquetaCorreios.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaPedido.trdx");
 
             //Ajustes de Tamanho folha de etiquetas.
             if (etq_parametros["etq_folha_largura"] != DBNull.Value)
@@ -72,7 +72,7 @@ namespace Weltelin.ERP.NFE.Starter
             }
             if (Empresa == 10)
             {
-                report = Utils.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaPedido10.trdx");
+                report = EtiquetaCorreios.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaPedido10.trdx");
                 report.PageSettings.ColumnCount = Convert.ToInt32(etq_parametros["etq_colunas_numero"]);
                 report.PageSettings.ColumnSpacing = new Unit(Convert.ToSingle(etq_parametros["etq_colunas_espacamento"]), UnitType.Cm);
                 report.PageSettings.Margins.Top = new Unit(Convert.ToSingle(etq_parametros["etq_margem_superior"]), UnitType.Cm);

@@ -80,7 +80,7 @@ namespace Weltelin.ERP.NFE.Starter
                 x509Store.Open(OpenFlags.OpenExistingOnly);
                 var certificado = CertUtils.ObterCertificado(thumbprint, x509Store, true);
 
-                (retorno, xml_conteudo) = AssinarMdfeXml(xml_conteudo, mde_id_evento, certificado.Certificado);
+                (retorno, xml_conteudo) = AssinarMdfeXml(xml_conteudo, mde_id_evento, certificado.certificado);
 
                 if (!retorno.Sucesso)
                 {
@@ -98,7 +98,7 @@ namespace Weltelin.ERP.NFE.Starter
                 var certificado = CertUtils.ObterCertificado(thumbprint, x509Store, false);
 
                 string xml_retorno = string.Empty;
-                (retorno, xml_retorno) = EnviarEventoMdfe(codigoMotivo, empresa, xml_conteudo, mde_id_evento, certificado.Certificado);
+                (retorno, xml_retorno) = EnviarEventoMdfe(codigoMotivo, empresa, xml_conteudo, mde_id_evento, certificado.certificado);
 
                 if (!retorno.Sucesso)
                 {

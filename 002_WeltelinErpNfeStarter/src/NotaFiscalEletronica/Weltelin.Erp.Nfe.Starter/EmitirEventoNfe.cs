@@ -1,5 +1,3 @@
-using Weltelin.Fensatro.Erp.Nfe.Shared.Entidades;
-using Weltelin.Erp.Nfe.Shared.Entidades;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -10,10 +8,8 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
-using Weltelin.Fensatro.Erp.Nfe.Shared;
 using System.Linq;
 using System.Security.Cryptography;
-using Weltelin.Fensatro.Erp.Nfe.Shared.DTO;
 using Weltelin.ERP.NFE.Starter;
 using System.Runtime.Remoting.Contexts;
 using Serilog;

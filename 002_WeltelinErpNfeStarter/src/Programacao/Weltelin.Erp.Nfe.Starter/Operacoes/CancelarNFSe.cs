@@ -429,7 +429,7 @@ namespace Weltelin.ERP.NFE.Starter
             NFSeEventosPostResponse nFSeEventosPostResponse = null;
             NFSeEventosPostRequest nFSeEventosPostRequest = new NFSeEventosPostRequest
             {
-                PedidoRegistroEventoXmlGZipB64 = Convert.ToBase64String(Utils.GZipCompress(xmlConteudo))
+                PedidoRegistroEventoXmlGZipB64 = Convert.ToBase64String(CertUtils.GZipCompress(xmlConteudo))
             };
 
             string conteudoMensagem = JsonSerializer.Serialize(nFSeEventosPostRequest);
