@@ -1,4 +1,7 @@
 using System;
+using System.Data;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,9 +14,15 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
     public class Ambiente
     {
         public const string Listener = "http://localhost:8085/";
+        public const string UrlEngine = "http://localhost:8090/EngServicoXml";
+
+        /// <summary>Sessão aberta no Engine para as chamadas das operações.</summary>
+        public static string Sessao { get; private set; }
 
         public Ambiente()
         {
+            Weltelin.Stubs.Engine.Engine.Iniciar(8090, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados.xml"));
+            Sessao = EngServicoFactory.Create().AbrirSessao(UrlEngine, "admin", "weltelin").SessionID;
             var ui = new Thread(() => Program.Main()) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
@@ -33,6 +42,14 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
                 return ex.Message;
             }
         }
+
+        /// <summary>Chama a operação como a página do ERP: usuário e sessão mais os parâmetros dados.</summary>
+        public static Task<string> Operacao(string rota, string parametros)
+            => Chamar(rota + "?usuario=admin&eng_session_id=" + Sessao + "&" + parametros);
+
+        /// <summary>O registro do ERP como está agora no Engine.</summary>
+        public static DataRow Registro(string tabela, string campo, object valor)
+            => Weltelin.Stubs.Engine.Engine.Dados.Tables[tabela].Rows.Cast<DataRow>().Single(r => r[campo].ToString() == valor.ToString());
     }
 
     [CollectionDefinition("Starter")]

@@ -8,7 +8,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web;
 using System.Windows.Forms;
 
 namespace Weltelin.ERP.NFE.Starter
@@ -94,8 +93,11 @@ namespace Weltelin.ERP.NFE.Starter
                 var pars = new NameValueCollection(contexto.Request.QueryString);
                 if (contexto.Request.HasEntityBody)
                 {
+                    // Campos do formulário (sem System.Web: no Mono, carregá-lo desfaz a leitura do App.config)
                     using (var leitor = new StreamReader(contexto.Request.InputStream, Encoding.UTF8))
-                        pars.Add(HttpUtility.ParseQueryString(leitor.ReadToEnd()));
+                        foreach (var campo in leitor.ReadToEnd().Split('&'))
+                            if (campo.IndexOf('=') > 0)
+                                pars.Add(WebUtility.UrlDecode(campo.Substring(0, campo.IndexOf('='))), WebUtility.UrlDecode(campo.Substring(campo.IndexOf('=') + 1)));
                 }
 
                 Log.Information("Requisição {0}", rota);
