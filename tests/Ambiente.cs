@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Weltelin.Erp.Nfe.Starter.Tests
 {
-    /// <summary>Inicia o programa como o Main o inicia, uma vez para todos os testes.</summary>
+    /// <summary>Inicia os stand-ins do Engine e do fisco e o programa como o Main o inicia, uma vez para todos os testes.</summary>
     public class Ambiente
     {
         public const string Listener = "http://localhost:8085/";
@@ -22,6 +22,7 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         public Ambiente()
         {
             Weltelin.Stubs.Engine.Engine.Iniciar(8090, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados.xml"));
+            Weltelin.Stubs.Fisco.Fisco.Iniciar(8091);
             Sessao = EngServicoFactory.Create().AbrirSessao(UrlEngine, "admin", "weltelin").SessionID;
             var ui = new Thread(() => Program.Main()) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
@@ -46,6 +47,10 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         /// <summary>Chama a operação como a página do ERP: usuário e sessão mais os parâmetros dados.</summary>
         public static Task<string> Operacao(string rota, string parametros)
             => Chamar(rota + "?usuario=admin&eng_session_id=" + Sessao + "&" + parametros);
+
+        /// <summary>A nota da venda no modelo dado (55, 65, NFSe).</summary>
+        public static DataRow Nota(int vda_id, string modelo)
+            => Weltelin.Stubs.Engine.Engine.Dados.Tables["notas"].Rows.Cast<DataRow>().Single(r => r["vda_id"].ToString() == vda_id.ToString() && r["modelo"].ToString() == modelo);
 
         /// <summary>O registro do ERP como está agora no Engine.</summary>
         public static DataRow Registro(string tabela, string campo, object valor)

@@ -220,7 +220,7 @@ namespace Weltelin.Stubs.Engine
 
         private static string ValidarXml(NameValueCollection pars)
         {
-            if (!(pars["xml"] ?? string.Empty).Contains("<SignatureValue>"))
+            if (!(pars["xml"] ?? string.Empty).Contains("<SignatureValue"))
                 throw new ErroEngine("XmlInvalido", "XML " + pars["Id"] + " sem assinatura digital");
             return "XML válido";
         }
