@@ -155,6 +155,7 @@ namespace Weltelin.ERP.NFE.Starter
             File.WriteAllText(Path.Combine(tempFolder, "mdfe-" + chaveAcesso + ".xml"), xmlConteudo);
             string Url_Envio = "https://mdfe.svrs.rs.gov.br/ws/MDFeRecepcaoSinc/MDFeRecepcaoSinc.asmx";
             if (configuracaoTp == 17672) Url_Envio = "https://mdfe-homologacao.svrs.rs.gov.br/ws/MDFeRecepcaoSinc/MDFeRecepcaoSinc.asmx";
+            Url_Envio = System.Configuration.ConfigurationManager.AppSettings["MDFeRecepcaoSinc"] ?? Url_Envio;
             string stringDados = string.Empty;
             MemoryStream xml = new System.IO.MemoryStream();
             string actionNamespace = "http://www.portalfiscal.inf.br/mdfe/wsdl/MDFeRecepcaoSinc";

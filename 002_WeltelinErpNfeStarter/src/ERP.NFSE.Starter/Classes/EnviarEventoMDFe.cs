@@ -177,6 +177,7 @@ namespace Weltelin.ERP.NFE.Starter
             string svc_recepcaoMdfe = @"https://mdfe.svrs.rs.gov.br/ws/MDFeRecepcaoEvento/MDFeRecepcaoEvento.asmx";
 
             if (configuracaoTp == 17672) svc_recepcaoMdfe = "https://mdfe-homologacao.svrs.rs.gov.br/ws/MDFeRecepcaoEvento/MDFeRecepcaoEvento.asmx";
+            svc_recepcaoMdfe = System.Configuration.ConfigurationManager.AppSettings["MDFeRecepcaoEvento"] ?? svc_recepcaoMdfe;
 
             var soapEnvVenda = string.Empty;
 

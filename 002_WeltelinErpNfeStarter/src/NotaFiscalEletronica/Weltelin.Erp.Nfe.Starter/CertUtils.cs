@@ -232,6 +232,10 @@ namespace Weltelin.ERP.NFE.Starter
             {
                 elem.AppendChild(xmlSignature);
             }
+            foreach (XmlElement elem in xDoc.GetElementsByTagName("eventoMDFe"))
+            {
+                elem.AppendChild(xmlSignature);
+            }
             foreach (XmlElement elem in xDoc.GetElementsByTagName("PedidoEnvioLoteRPS"))
             {
                 elem.AppendChild(xmlSignature);
