@@ -176,7 +176,8 @@ namespace Weltelin.ERP.NFE.Starter
             }
 
             // Empacota o retorno
-            retornoXML = CertUtils.EmpacotarEventoNfe(valorEmByte, retornoXML);
+            if (layout == "101")
+                retornoXML = CertUtils.EmpacotarEventoNfe(valorEmByte, retornoXML);
 
             // Grava o XML de retorno
             GravarXML(idEvento + "-ret", retornoXML);
