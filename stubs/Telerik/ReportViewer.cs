@@ -49,18 +49,18 @@ namespace Telerik.ReportViewer.WinForms
         {
             base.OnPaint(e);
             if (Relatorio == null) return;
+            // Desenha em pixels: o libgdiplus posiciona mal o texto quando a unidade da página é o milímetro
             var papel = Relatorio.PageSettings.PaperSize;
-            float largura = papel.Width.EmMilimetros, altura = papel.Height.EmMilimetros;
-            e.Graphics.PageUnit = GraphicsUnit.Millimeter;
-            e.Graphics.TranslateTransform((AutoScrollPosition.X + 10) / PixelsPorMm, (AutoScrollPosition.Y + 10) / PixelsPorMm);
+            float largura = papel.Width.EmMilimetros * PixelsPorMm, altura = papel.Height.EmMilimetros * PixelsPorMm;
+            float x0 = AutoScrollPosition.X + 10, y0 = AutoScrollPosition.Y + 10;
             for (int p = 0; p < Paginas.Count; p++)
             {
-                float topo = p * (altura + 5);
-                e.Graphics.FillRectangle(Brushes.White, 0, topo, largura, altura);
+                float topo = y0 + p * (altura + 5 * PixelsPorMm);
+                e.Graphics.FillRectangle(Brushes.White, x0, topo, largura, altura);
                 foreach (var t in Paginas[p])
                 {
-                    using (var fonte = new System.Drawing.Font("Arial", t.TamanhoFonte > 0 ? t.TamanhoFonte : 10f))
-                        e.Graphics.DrawString(t.Texto, fonte, Brushes.Black, new RectangleF(t.X, topo + t.Y, t.Largura, t.Altura));
+                    using (var fonte = new System.Drawing.Font("Arial", t.TamanhoFonte > 0 ? t.TamanhoFonte : 10f, GraphicsUnit.Point))
+                        e.Graphics.DrawString(t.Texto, fonte, Brushes.Black, new RectangleF(x0 + t.X * PixelsPorMm, topo + t.Y * PixelsPorMm, t.Largura * PixelsPorMm, t.Altura * PixelsPorMm));
                 }
             }
         }
