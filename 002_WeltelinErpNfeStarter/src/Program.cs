@@ -96,8 +96,11 @@ namespace Weltelin.ERP.NFE.Starter
                     // Campos do formulário (sem System.Web: no Mono, carregá-lo desfaz a leitura do App.config)
                     using (var leitor = new StreamReader(contexto.Request.InputStream, Encoding.UTF8))
                         foreach (var campo in leitor.ReadToEnd().Split('&'))
-                            if (campo.IndexOf('=') > 0)
-                                pars.Add(WebUtility.UrlDecode(campo.Substring(0, campo.IndexOf('='))), WebUtility.UrlDecode(campo.Substring(campo.IndexOf('=') + 1)));
+                        {
+                            var partes = campo.Split(new[] { '=' }, 2);
+                            if (partes.Length == 2 && partes[0].Length > 0)
+                                pars.Add(WebUtility.UrlDecode(partes[0]), WebUtility.UrlDecode(partes[1]));
+                        }
                 }
 
                 Log.Information("Requisição {0}", rota);

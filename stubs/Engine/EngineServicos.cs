@@ -71,9 +71,10 @@ namespace Weltelin.Stubs.Engine
         {
             var venda = Registro("vendas", "vda_id", pars["vda_id"], "Venda");
             var modelo = Tabela("etiqueta_desenhada").Rows[0];
+            var cliente = ClienteDaVenda(venda);
             var linhas = Itens(venda).Select(item =>
             {
-                var l = Endereco(ClienteDaVenda(venda));
+                var l = Endereco(cliente);
                 l["etq_id"] = Campo(modelo, "etq_id");
                 l["etq_largura"] = Campo(modelo, "etq_largura");
                 l["etq_altura"] = Campo(modelo, "etq_altura");

@@ -82,8 +82,8 @@ namespace Weltelin.Stubs.Fisco
                 200, "application/soap+xml; charset=utf-8");
 
         /// <summary>
-        /// Confere a assinatura XML filha do elemento, com o certificado que ela traz. Devolve o CNPJ do certificado
-        /// (Subject "NOME:CNPJ") ou null quando não há assinatura ou ela não confere.
+        /// Confere a assinatura XML filha do elemento, com o certificado que ela traz. Devolve o certificado,
+        /// ou null quando não há assinatura ou ela não confere.
         /// </summary>
         private static X509Certificate2 ConferirAssinatura(XmlElement assinado)
         {
