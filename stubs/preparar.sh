@@ -6,7 +6,8 @@
 # 2. CUPS com a fila "PDF" (cups-pdf), que faz as vezes da impressora de etiquetas.
 set -euo pipefail
 CNPJ=12345678000195
-if ! certmgr -list -c My 2>/dev/null | grep -q "$CNPJ"; then
+lista=$(certmgr -list -c My 2>/dev/null || true)
+if ! grep -q "$CNPJ" <<<"$lista"; then
   dir=$(mktemp -d)
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=EMPRESA TESTE LTDA:$CNPJ" \
     -keyout "$dir/chave.pem" -out "$dir/cert.pem" 2>/dev/null

@@ -54,6 +54,22 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         }
 
         [Fact]
+        public async Task EmitirEtiquetaCliente_SemDadosNoEngineNaoEncerraOPrograma()
+        {
+            var chamada = Ambiente.Operacao("EmitirEtiquetaCliente", "empresa=1&cle_id=99");
+            EtiquetaCliente janela = null;
+            for (int i = 0; i < 150 && janela == null && !chamada.IsCompleted; i++)
+            {
+                await Task.Delay(200);
+                Program.FormPrincipal.Invoke(new Action(() => janela = Application.OpenForms.OfType<EtiquetaCliente>().FirstOrDefault(f => f.Visible)));
+            }
+            Program.FormPrincipal.Invoke(new Action(janela.Close));
+            await chamada;
+
+            Assert.Equal("ERRO: Operação 'Nenhuma' não encontrada", await Ambiente.Chamar("Nenhuma"));
+        }
+
+        [Fact]
         public async Task EmitirEtiquetaPedido_EscalaOsItensParaAFolhaDoERP()
         {
             var (report, paginas, resposta) = await AbrirJanela<EtiquetaPedido>("EmitirEtiquetaPedido", "empresa=1&vda_id=2");

@@ -63,6 +63,8 @@ namespace Weltelin.ERP.NFE.Starter
                 Log.Information("Listener iniciado em {0}", prefixo);
             };
 
+            // Exceção numa janela (ex.: etiqueta sem dados do Engine) vai para o log em vez de encerrar o programa
+            Application.ThreadException += (s, e) => Log.Error(e.Exception, "Erro na janela: {0}", e.Exception.Message);
             Application.Run(FormPrincipal);
             listener.Close();
             Log.CloseAndFlush();
