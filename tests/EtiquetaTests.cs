@@ -22,18 +22,25 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         private static async Task<(Report report, List<List<TextoRenderizado>> paginas, string resposta)> AbrirJanela<T>(string rota, string parametros) where T : Form
         {
             var chamada = Ambiente.Operacao(rota, parametros);
-            T janela = null;
-            ReportViewer rpv = null;
-            for (int i = 0; i < 150 && (rpv == null || rpv.Paginas.Count == 0); i++)
-            {
-                await Task.Delay(200);
-                Program.FormPrincipal.Invoke(new Action(() => janela = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)));
-                rpv = janela == null ? null : (ReportViewer)typeof(T).GetField("rpv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(janela);
-            }
+            ReportViewer Rpv(T form) => (ReportViewer)typeof(T).GetField("rpv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            var janela = await EsperarJanela<T>(chamada, j => Rpv(j).Paginas.Count > 0);
+            var rpv = Rpv(janela);
             var report = ((InstanceReportSource)rpv.ReportSource).ReportDocument;
             var paginas = rpv.Paginas;
             Program.FormPrincipal.Invoke(new Action(janela.Close));
             return (report, paginas, await chamada);
+        }
+
+        /// <summary>Espera (até 30 s, ou até a chamada terminar) a janela aberta pela operação ficar pronta.</summary>
+        private static async Task<T> EsperarJanela<T>(Task chamada, Func<T, bool> pronta) where T : Form
+        {
+            T janela = null;
+            for (int i = 0; i < 150 && !chamada.IsCompleted && (janela == null || !pronta(janela)); i++)
+            {
+                await Task.Delay(200);
+                Program.FormPrincipal.Invoke(new Action(() => janela = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)));
+            }
+            return janela;
         }
 
         private static IEnumerable<string> Textos(List<List<TextoRenderizado>> paginas) => paginas.SelectMany(p => p).Select(t => t.Texto);
@@ -57,12 +64,7 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         public async Task EmitirEtiquetaCliente_SemDadosNoEngineNaoEncerraOPrograma()
         {
             var chamada = Ambiente.Operacao("EmitirEtiquetaCliente", "empresa=1&cle_id=99");
-            EtiquetaCliente janela = null;
-            for (int i = 0; i < 150 && janela == null && !chamada.IsCompleted; i++)
-            {
-                await Task.Delay(200);
-                Program.FormPrincipal.Invoke(new Action(() => janela = Application.OpenForms.OfType<EtiquetaCliente>().FirstOrDefault(f => f.Visible)));
-            }
+            var janela = await EsperarJanela<EtiquetaCliente>(chamada, j => true);
             Program.FormPrincipal.Invoke(new Action(janela.Close));
             await chamada;
 
