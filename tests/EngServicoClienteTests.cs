@@ -34,6 +34,7 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
             Assert.Equal("Usuário ou senha inválidos", recusada.MensagemRetorno);
             var sessao = cliente.AbrirSessao(Ambiente.UrlEngine, "admin", "weltelin");
             Assert.True(sessao.Sucesso);
+            Assert.True(cliente.AbrirSessao(Ambiente.UrlEngine, "fiscal", "Nfe+2026&50%").Sucesso);
 
             var retorno = cliente.Execute(Ambiente.UrlEngine, "ErpCliente;Etiqueta", 1, sessao.SessionID, new NameValueCollection { ["cle_id"] = "1" });
             Assert.True(retorno.Sucesso, retorno.MensagemRetorno);

@@ -60,13 +60,26 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
             Assert.Contains("13010-000", Textos(paginas));
         }
 
-        [Fact]
-        public async Task EmitirEtiquetaCliente_SemDadosNoEngineNaoEncerraOPrograma()
+        /// <summary>Abre a janela sem dados no Engine, fecha e confere que o motivo do Engine foi para o log.</summary>
+        private static async Task FecharSemDados<T>(string rota, string parametros, string motivo) where T : Form
         {
-            var chamada = Ambiente.Operacao("EmitirEtiquetaCliente", "empresa=1&cle_id=99");
-            var janela = await EsperarJanela<EtiquetaCliente>(chamada, j => true);
+            var log = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Weltelin Erp", "Logs"), "starter-*.log").Max();
+            long inicio = new FileInfo(log).Length;
+            var chamada = Ambiente.Operacao(rota, "empresa=1&" + parametros);
+            var janela = await EsperarJanela<T>(chamada, j => true);
             Program.FormPrincipal.Invoke(new Action(janela.Close));
-            await chamada;
+            Assert.Equal("OK", await chamada);
+            using var leitor = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            leitor.BaseStream.Position = inicio;
+            Assert.Contains("Erro na janela: " + motivo, leitor.ReadToEnd());
+        }
+
+        [Fact]
+        public async Task Etiquetas_SemDadosNoEngineRegistramOMotivoENaoEncerramOPrograma()
+        {
+            await FecharSemDados<EtiquetaCliente>("EmitirEtiquetaCliente", "cle_id=99", "Cliente 99 não encontrado(a)");
+            await FecharSemDados<EtiquetaPedido>("EmitirEtiquetaPedido", "vda_id=99", "Venda 99 não encontrado(a)");
+            await FecharSemDados<EtiquetaCorreios>("EmitirEtiquetaCorreios", "vda_id=99", "Venda 99 não encontrado(a)");
 
             Assert.Equal("ERRO: Operação 'Nenhuma' não encontrada", await Ambiente.Chamar("Nenhuma"));
         }
@@ -92,6 +105,8 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
 
             Assert.Equal("OK", resposta);
             Assert.Equal("EtiquetaPedido10", report.Name);
+            // A empresa 10 não tem folha no ERP: fica a do relatório
+            Assert.Equal(new SizeU(new Unit(21, UnitType.Cm), new Unit(29.7, UnitType.Cm)), report.PageSettings.PaperSize);
             Assert.Contains("PEDIDO", Textos(paginas));
             Assert.Contains("MERCADO BOA VISTA LTDA", Textos(paginas));
         }
@@ -102,7 +117,11 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
             var (report, paginas, resposta) = await AbrirJanela<EtiquetaCorreios>("EmitirEtiquetaCorreios", "empresa=1&vda_id=1");
 
             Assert.Equal("OK", resposta);
-            Assert.Equal(new Unit(7, UnitType.Cm), report.Items.OfType<DetailSection>().Single().Height);
+            var secao = report.Items.OfType<DetailSection>().Single();
+            Assert.Equal(new Unit(7, UnitType.Cm), secao.Height);
+            // Relatório em mm, folha do ERP em cm
+            var nome = secao.Items.OfType<Telerik.Reporting.TextBox>().Single(t => t.Name == "txtNome");
+            Assert.Equal(94 * 21.59f / 21f, nome.Size.Width.Value, 3);
             Assert.Contains("QB123456789BR", Textos(paginas));
             Assert.Contains("MERCADO BOA VISTA LTDA", Textos(paginas));
         }
@@ -131,6 +150,7 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
             Assert.All(paginasPdf, p => Assert.StartsWith("MERCADO", p.Trim()));
 
             Assert.StartsWith("ERRO: ", await Ambiente.Operacao("ImprimirEtiquetaDesenhada", "empresa=1&fonte=ErpEtiqueta;Desenhada&chave_campo=vda_id&chave_id=1&impressora=NaoExiste"));
+            Assert.Equal("ERRO: Venda 99 não encontrado(a)", await Ambiente.Operacao("ImprimirEtiquetaDesenhada", "empresa=1&fonte=ErpEtiqueta;Desenhada&chave_campo=vda_id&chave_id=99&impressora=PDF"));
         }
     }
 }

@@ -38,6 +38,8 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         {
             Assert.Equal("Autorizado o uso da NF-e", await Ambiente.Operacao("EmitirNFe", "empresa=1&vda_id=6"));
             var nfe_id = Ambiente.Nota(6, "55")["nfe_id"];
+            // Justificativa curta: a SEFAZ rejeita o lote, sem infEvento
+            Assert.Equal("ERRO: Rejeicao: Falha no schema XML", await Ambiente.Operacao("CancelarNFe", "empresa=1&nfe_id=" + nfe_id + "&nfe_justificativa=Erro"));
 
             var resposta = await Ambiente.Operacao("CancelarNFe", "empresa=1&nfe_id=" + nfe_id + "&nfe_justificativa=" + Uri.EscapeDataString("Emissão com preço errado"));
 
@@ -63,6 +65,14 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
             Assert.Contains("<SignatureValue", evento["xml_conteudo"].ToString());
 
             Assert.Equal("ERRO: Rejeicao: Duplicidade de Evento", await Ambiente.Operacao("EmitirEventoNfe", "empresa=1&nft_id=1"));
+            // Correção curta: a SEFAZ rejeita o lote, sem infEvento
+            Assert.Equal("ERRO: Rejeicao: Falha no schema XML", await Ambiente.Operacao("EmitirEventoNfe", "empresa=1&nft_id=2"));
+        }
+
+        [Fact]
+        public async Task EmitirNFe_ERPSemOCampoUtilizarTLS_Autoriza()
+        {
+            Assert.Equal("Autorizado o uso da NF-e", await Ambiente.Operacao("EmitirNFe", "empresa=10&vda_id=2"));
         }
 
         [Theory]

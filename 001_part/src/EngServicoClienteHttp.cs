@@ -35,8 +35,8 @@ namespace Weltelin.Engine.ServicoCliente
 
                     var strPost = new StringBuilder();
                     strPost.Append("Metodo=AbrirSessao&");
-                    strPost.Append(string.Format("Usuario={0}&", Usuario));
-                    strPost.Append(string.Format("Senha={0}", Senha));
+                    strPost.Append(string.Format("Usuario={0}&", WebUtility.UrlEncode(Usuario)));
+                    strPost.Append(string.Format("Senha={0}", WebUtility.UrlEncode(Senha)));
 
                     var objRequest = (HttpWebRequest)HttpWebRequest.Create(Url);
                     objRequest.Method = "POST";
@@ -45,15 +45,20 @@ namespace Weltelin.Engine.ServicoCliente
                     objRequest.ContentType = "application/x-www-form-urlencoded";
                     var pfrmData = Encoding.UTF8.GetBytes(strPost.ToString());
                     objRequest.ContentLength = pfrmData.Length;
-                    Stream objStream = objRequest.GetRequestStream();
-                    objStream.Write(pfrmData, 0, pfrmData.Length);
-                    objStream.Close();
+                    using (Stream objStream = objRequest.GetRequestStream())
+                    {
+                        objStream.Write(pfrmData, 0, pfrmData.Length);
+                        objStream.Close();
+                    }
 
-                    var objResponse = (HttpWebResponse)objRequest.GetResponse();
-                    var objReader = new StreamReader(objResponse.GetResponseStream(), Encoding.UTF8);
-                    var responseString = objReader.ReadToEnd();
-                    objReader.Close();
-                    objResponse.Close();
+                    string responseString;
+                    using (var objResponse = (HttpWebResponse)objRequest.GetResponse())
+                    using (var objReader = new StreamReader(objResponse.GetResponseStream(), Encoding.UTF8))
+                    {
+                        responseString = objReader.ReadToEnd();
+                        objReader.Close();
+                        objResponse.Close();
+                    }
 
                     objEngRetorno = ObterDoXML(responseString);
                     objEngRetorno.SessionID = objEngRetorno.MensagemRetorno;
@@ -114,15 +119,20 @@ namespace Weltelin.Engine.ServicoCliente
                     objRequest.ContentType = "application/x-www-form-urlencoded";
                     var pfrmData = Encoding.UTF8.GetBytes(strPost.ToString());
                     objRequest.ContentLength = pfrmData.Length;
-                    Stream objStream = objRequest.GetRequestStream();
-                    objStream.Write(pfrmData, 0, pfrmData.Length);
-                    objStream.Close();
+                    using (Stream objStream = objRequest.GetRequestStream())
+                    {
+                        objStream.Write(pfrmData, 0, pfrmData.Length);
+                        objStream.Close();
+                    }
 
-                    var objResponse = (HttpWebResponse)objRequest.GetResponse();
-                    var objReader = new StreamReader(objResponse.GetResponseStream(), Encoding.UTF8);
-                    var responseString = objReader.ReadToEnd();
-                    objReader.Close();
-                    objResponse.Close();
+                    string responseString;
+                    using (var objResponse = (HttpWebResponse)objRequest.GetResponse())
+                    using (var objReader = new StreamReader(objResponse.GetResponseStream(), Encoding.UTF8))
+                    {
+                        responseString = objReader.ReadToEnd();
+                        objReader.Close();
+                        objResponse.Close();
+                    }
 
                     objEngRetorno = ObterDoXML(responseString);
                     break;

@@ -25,6 +25,10 @@ namespace Weltelin.ERP.NFE.Starter
             nvc["cle_id"] = Endereco.ToString();
 
             EngServicoRetorno retorno = executor.Execute(UrlWeltelin, "ErpCliente;Etiqueta", Empresa, EngSessionId, nvc);
+            if (!retorno.Sucesso)
+            {
+                throw new ArgumentException(retorno.MensagemRetorno);
+            }
 
             //Instancia o relatório e define as variáveis.
             System.Data.DataRow dr = retorno.DataSetAssociado.Tables[1].Rows[0];

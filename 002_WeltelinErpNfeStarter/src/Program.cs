@@ -117,11 +117,20 @@ namespace Weltelin.ERP.NFE.Starter
                 resposta = Encoding.UTF8.GetBytes("ERRO: " + ex.Message);
             }
 
-            contexto.Response.AddHeader("Access-Control-Allow-Origin", "*");
-            contexto.Response.ContentType = "text/plain; charset=utf-8";
-            contexto.Response.ContentLength64 = resposta.Length;
-            contexto.Response.OutputStream.Write(resposta, 0, resposta.Length);
-            contexto.Response.Close();
+            try
+            {
+                contexto.Response.AddHeader("Access-Control-Allow-Origin", "*");
+                contexto.Response.ContentType = "text/plain; charset=utf-8";
+                contexto.Response.ContentLength64 = resposta.Length;
+                contexto.Response.OutputStream.Write(resposta, 0, resposta.Length);
+                contexto.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                // O ERP desconectou antes da resposta (ex.: janela de etiquetas aberta por muito tempo)
+                Log.Warning(ex, "Resposta de {0} não entregue: {1}", rota, ex.Message);
+                contexto.Response.Abort();
+            }
         }
     }
 }

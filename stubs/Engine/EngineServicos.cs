@@ -29,7 +29,7 @@ namespace Weltelin.Stubs.Engine
         {
             var ds = new DataSet("etiqueta");
             ds.Tables.Add(ParaTabela("dados", linhas));
-            ds.Tables.Add(ParaTabela("configuracao", new[] { configuracao.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => Campo(configuracao, c.ColumnName)) }));
+            ds.Tables.Add(ParaTabela("configuracao", new[] { configuracao.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => configuracao.IsNull(c) ? null : Campo(configuracao, c.ColumnName)) }));
             return ds;
         }
 
@@ -40,22 +40,25 @@ namespace Weltelin.Stubs.Engine
             {
                 foreach (var k in l.Keys.Where(k => !t.Columns.Contains(k))) t.Columns.Add(k);
                 var r = t.NewRow();
-                foreach (var kv in l) r[kv.Key] = kv.Value;
+                foreach (var kv in l) r[kv.Key] = (object)kv.Value ?? DBNull.Value;
                 t.Rows.Add(r);
             }
             return t;
         }
 
-        private static DataRow ConfiguracaoEtiqueta(string tipo) => Registro("etiquetas", "tipo", tipo, "Configuração de etiqueta");
+        /// <summary>A configuração da empresa, ou a geral (sem empresa) daquele tipo de etiqueta; campo sem valor vai nulo.</summary>
+        private static DataRow ConfiguracaoEtiqueta(string tipo, int empresa)
+            => Tabela("etiquetas").Rows.Cast<DataRow>().FirstOrDefault(r => Campo(r, "tipo") == tipo && Campo(r, "empresa") == empresa.ToString())
+                ?? Registro("etiquetas", "tipo", tipo, "Configuração de etiqueta");
 
         private static DataSet EtiquetaCliente(int empresa, NameValueCollection pars)
-            => Etiqueta(new[] { Endereco(Registro("clientes", "cle_id", pars["cle_id"], "Cliente")) }, ConfiguracaoEtiqueta("cliente"));
+            => Etiqueta(new[] { Endereco(Registro("clientes", "cle_id", pars["cle_id"], "Cliente")) }, ConfiguracaoEtiqueta("cliente", empresa));
 
         private static DataSet EtiquetaPedido(int empresa, NameValueCollection pars)
         {
             var linha = Endereco(ClienteDaVenda(Registro("vendas", "vda_id", pars["vda_id"], "Venda")));
             linha["vda_id"] = pars["vda_id"];
-            return Etiqueta(new[] { linha }, ConfiguracaoEtiqueta("pedido"));
+            return Etiqueta(new[] { linha }, ConfiguracaoEtiqueta("pedido", empresa));
         }
 
         private static DataSet EtiquetaCorreios(int empresa, NameValueCollection pars)
@@ -63,7 +66,7 @@ namespace Weltelin.Stubs.Engine
             var venda = Registro("vendas", "vda_id", pars["vda_id"], "Venda");
             var linha = Endereco(ClienteDaVenda(venda));
             linha["rastreio"] = Campo(venda, "rastreio");
-            return Etiqueta(new[] { linha }, ConfiguracaoEtiqueta("correios"));
+            return Etiqueta(new[] { linha }, ConfiguracaoEtiqueta("correios", empresa));
         }
 
         /// <summary>Uma etiqueta por item da venda; tabela 1: os campos desenhados.</summary>
@@ -139,9 +142,10 @@ namespace Weltelin.Stubs.Engine
             {
                 Hexa(xml.ToString()), "NFe" + chave, Campo(nota, "nfe_id"), UrlFisco + "/NFeAutorizacao4", UrlFisco + "/NFeRetAutorizacao4",
                 UrlFisco + "/consulta", UrlFisco + "/consulta", Campo(emp, "tp_amb"), UrlFisco + "/consulta", data.ToString("yyyy-MM-dd HH:mm:ss"),
-                "", "", "", "1", Campo(emp, "certificado_cnpj"), "False",
+                "", "", "", "1", Campo(emp, "certificado_cnpj"), Campo(emp, "utilizar_tls"),
             };
-            return Hexa(string.Join(";", campos));
+            // Sem utilizar_tls (ERP anterior ao campo) vão só os 15 primeiros
+            return Hexa(string.Join(";", campos.Take(Campo(emp, "utilizar_tls") == "" ? 15 : 16)));
         }
 
         private static string ConsultarCancelamento(int empresa, NameValueCollection pars)

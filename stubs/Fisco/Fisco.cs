@@ -152,6 +152,9 @@ namespace Weltelin.Stubs.Fisco
 
         private static string NFeRecepcaoEvento(XmlDocument doc)
         {
+            // Justificativa ou correção com menos de 15 caracteres não passa no schema: o lote todo é rejeitado, sem retEvento
+            if (new[] { "xJust", "xCorrecao" }.Any(nome => Texto(doc, nome)?.Trim().Length < 15))
+                return $"<retEnvEvento xmlns=\"{NsNfe}\" versao=\"1.00\"><idLote>{Texto(doc, "idLote")}</idLote><tpAmb>2</tpAmb><verAplic>SEFAZ-STAND-IN</verAplic><cStat>215</cStat><xMotivo>Rejeicao: Falha no schema XML</xMotivo></retEnvEvento>";
             var retornos = new StringBuilder();
             foreach (XmlElement evento in doc.GetElementsByTagName("evento"))
             {

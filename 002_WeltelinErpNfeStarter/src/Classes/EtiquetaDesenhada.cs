@@ -21,6 +21,10 @@ namespace Weltelin.ERP.NFE.Starter
             nvc[ChaveCampo] = ChaveID;
 
             EngServicoRetorno retorno = executor.Execute(UrlWeltelin, Fonte, Empresa, SessionID, nvc);
+            if (!retorno.Sucesso)
+            {
+                throw new ArgumentException(retorno.MensagemRetorno);
+            }
 
             EtiquetaDados = retorno.DataSetAssociado.Tables[0];
             EtiquetaCampos = retorno.DataSetAssociado.Tables[1];
@@ -31,6 +35,7 @@ namespace Weltelin.ERP.NFE.Starter
         public void Imprimir(string Impressora)
         {
             if (EtiquetaDados.Rows[0]["etq_id"] == DBNull.Value) return;
+            Folha = 1;
 
             PrintDocument pd = new PrintDocument();
 
@@ -103,8 +108,8 @@ namespace Weltelin.ERP.NFE.Starter
                                 byte[] imageBytes = Convert.FromBase64String(valor);
                                 using (MemoryStream ms = new MemoryStream(imageBytes))
                                 {
-                                    Image image = Image.FromStream(ms);
-                                    e.Graphics.DrawImage(image, rect);
+                                    using (Image image = Image.FromStream(ms))
+                                        e.Graphics.DrawImage(image, rect);
                                 }
                                 break;
                             case 4: // Desenho - Linha Cheia

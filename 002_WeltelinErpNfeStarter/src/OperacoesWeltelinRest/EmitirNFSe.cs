@@ -365,7 +365,7 @@ namespace Weltelin.ERP.NFE.Starter
                 }
             }
 
-            if (resposta.InnerText.Equals("false", StringComparison.OrdinalIgnoreCase))
+            if (resposta == null || resposta.InnerText.Equals("false", StringComparison.OrdinalIgnoreCase))
             {
                 throw new Exception(erros);
             }
@@ -537,7 +537,7 @@ namespace Weltelin.ERP.NFE.Starter
 
                 Log.Debug("Enviando NFSe para {0} com o seguinte conteúdo: {1}", urlEnvio, xmlConteudo);
 
-                var httpClient = new HttpClient(handler);
+                using var httpClient = new HttpClient(handler);
                 HttpResponseMessage response = httpClient.PostAsync(urlEnvio + "/nfse", content).Result;
                 string responseContent = response.Content.ReadAsStringAsync().Result;
                 retorno = JsonSerializer.Deserialize<NFSePostResponse>(responseContent);

@@ -136,9 +136,10 @@ namespace Weltelin.ERP.NFE.Starter
                     }
                 }
             }
-            if (infCstat.InnerText != "135" && infCstat.InnerText != "136" && infCstat.InnerText != "155")
+            if (infCstat?.InnerText != "135" && infCstat?.InnerText != "136" && infCstat?.InnerText != "155")
             {
-                throw new ArgumentException(infxMotivo?.InnerText);
+                // Sem infEvento (lote rejeitado), o motivo é o do lote
+                throw new ArgumentException(infxMotivo?.InnerText ?? documento.GetElementsByTagName("xMotivo")[0]?.InnerText);
             }
             xmlRetorno = CertUtils.EmpacotarEventoNfe(xml_conteudo, xmlRetorno);
             GravarXML(chaveAcesso + "-ret", xmlRetorno);

@@ -45,17 +45,21 @@ namespace Weltelin.ERP.NFE.Starter
                     byte[] bytes = Encoding.UTF8.GetBytes(Parametros.ToString());
                     Requisicao.ContentLength = bytes.Length;
 
-                    Stream Saida = Requisicao.GetRequestStream();
-                    Saida.Write(bytes, 0, bytes.Length);
+                    using (Stream Saida = Requisicao.GetRequestStream())
+                    {
+                        Saida.Write(bytes, 0, bytes.Length);
 
-                    Saida.Close();
+                        Saida.Close();
+                    }
 
-                    HttpWebResponse Response = (HttpWebResponse)Requisicao.GetResponse();
-                    StreamReader Entrada = new StreamReader(Response.GetResponseStream(), Encoding.UTF8);
-                    string Texto = Entrada.ReadToEnd();
-                    Entrada.Close();
-                    Response.Close();
-                    EngRetorno = this.ObterDoXML(Texto);
+                    using (HttpWebResponse Response = (HttpWebResponse)Requisicao.GetResponse())
+                    using (StreamReader Entrada = new StreamReader(Response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        string Texto = Entrada.ReadToEnd();
+                        Entrada.Close();
+                        Response.Close();
+                        EngRetorno = this.ObterDoXML(Texto);
+                    }
                     EngRetorno.SessionID = EngRetorno.MensagemRetorno;
                 }
                 catch (Exception ex)
@@ -127,17 +131,21 @@ namespace Weltelin.ERP.NFE.Starter
                     byte[] bytes = Encoding.UTF8.GetBytes(Conteudo.ToString());
                     Requisicao.ContentLength = bytes.Length;
 
-                    Stream Saida = Requisicao.GetRequestStream();
-                    Saida.Write(bytes, 0, bytes.Length);
+                    using (Stream Saida = Requisicao.GetRequestStream())
+                    {
+                        Saida.Write(bytes, 0, bytes.Length);
 
-                    Saida.Close();
+                        Saida.Close();
+                    }
 
-                    HttpWebResponse Response = (HttpWebResponse)Requisicao.GetResponse();
-                    StreamReader Entrada = new StreamReader(Response.GetResponseStream(), Encoding.UTF8);
-                    string Texto = Entrada.ReadToEnd();
-                    Entrada.Close();
-                    Response.Close();
-                    EngRetorno = this.ObterDoXML(Texto);
+                    using (HttpWebResponse Response = (HttpWebResponse)Requisicao.GetResponse())
+                    using (StreamReader Entrada = new StreamReader(Response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        string Texto = Entrada.ReadToEnd();
+                        Entrada.Close();
+                        Response.Close();
+                        EngRetorno = this.ObterDoXML(Texto);
+                    }
                 }
                 catch (Exception ex)
                 {

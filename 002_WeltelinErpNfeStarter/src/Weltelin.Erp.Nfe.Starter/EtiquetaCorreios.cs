@@ -41,6 +41,10 @@ namespace Weltelin.ERP.NFE.Starter
 
             var retorno = engine.Execute(UrlWeltelin, @"ErpRomaneio;EtiquetaCorreios",
                 Empresa, EngSessionId, parametros);
+            if (!retorno.Sucesso)
+            {
+                throw new ArgumentException(retorno.MensagemRetorno);
+            }
 
             var etq_parametros = retorno.DataSetAssociado.Tables[1].Rows[0];
 
@@ -64,8 +68,8 @@ namespace Weltelin.ERP.NFE.Starter
                 }
                 if (report.PageSettings.PaperSize.Width.Type == UnitType.Mm)
                 {
-                    larguraFolha = larguraFolha / (report.PageSettings.PaperSize.Width.Value * 10);
-                    alturaFolha = alturaFolha / (report.PageSettings.PaperSize.Height.Value * 10);
+                    larguraFolha = larguraFolha / (report.PageSettings.PaperSize.Width.Value / 10);
+                    alturaFolha = alturaFolha / (report.PageSettings.PaperSize.Height.Value / 10);
                 }
 
                 report.PageSettings.ColumnCount = Convert.ToInt32(etq_parametros["etq_colunas_numero"]);

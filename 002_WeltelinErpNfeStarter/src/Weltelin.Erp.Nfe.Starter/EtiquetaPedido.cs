@@ -33,6 +33,10 @@ namespace Weltelin.ERP.NFE.Starter
 
             var retorno = engine.Execute(Program.UrlWeltelin, @"ErpPedido;Etiqueta",
                 Empresa, EngSessionId, parametros);
+            if (!retorno.Sucesso)
+            {
+                throw new ArgumentException(retorno.MensagemRetorno);
+            }
 
             var etq_parametros = retorno.DataSetAssociado.Tables[1].Rows[0];
 
@@ -55,8 +59,8 @@ namespace Weltelin.ERP.NFE.Starter
                 }
                 if (report.PageSettings.PaperSize.Width.Type == UnitType.Mm)
                 {
-                    larguraFolha = larguraFolha / (report.PageSettings.PaperSize.Width.Value * 10);
-                    alturaFolha = alturaFolha / (report.PageSettings.PaperSize.Height.Value * 10);
+                    larguraFolha = larguraFolha / (report.PageSettings.PaperSize.Width.Value / 10);
+                    alturaFolha = alturaFolha / (report.PageSettings.PaperSize.Height.Value / 10);
                 }
                 report.PageSettings.ColumnCount = Convert.ToInt32(etq_parametros["etq_colunas_numero"]);
                 report.PageSettings.ColumnSpacing = new Unit(Convert.ToSingle(etq_parametros["etq_colunas_espacamento"]), UnitType.Cm);
@@ -73,15 +77,18 @@ namespace Weltelin.ERP.NFE.Starter
             if (Empresa == 10)
             {
                 report = EtiquetaCorreios.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaPedido10.trdx");
-                report.PageSettings.ColumnCount = Convert.ToInt32(etq_parametros["etq_colunas_numero"]);
-                report.PageSettings.ColumnSpacing = new Unit(Convert.ToSingle(etq_parametros["etq_colunas_espacamento"]), UnitType.Cm);
-                report.PageSettings.Margins.Top = new Unit(Convert.ToSingle(etq_parametros["etq_margem_superior"]), UnitType.Cm);
-                report.PageSettings.Margins.Left = new Unit(Convert.ToSingle(etq_parametros["etq_margem_esquerda"]), UnitType.Cm);
-                report.PageSettings.Margins.Bottom = new Unit(0, UnitType.Cm);
-                report.PageSettings.Margins.Right = new Unit(0, UnitType.Cm);
-                report.PageSettings.PaperKind = System.Drawing.Printing.PaperKind.Custom;
-                report.PageSettings.PaperSize = new SizeU(new Unit(Convert.ToSingle(etq_parametros["etq_folha_largura"]), UnitType.Cm),
-                 new Unit(Convert.ToSingle(etq_parametros["etq_folha_altura"]), UnitType.Cm));
+                if (etq_parametros["etq_folha_largura"] != DBNull.Value)
+                {
+                    report.PageSettings.ColumnCount = Convert.ToInt32(etq_parametros["etq_colunas_numero"]);
+                    report.PageSettings.ColumnSpacing = new Unit(Convert.ToSingle(etq_parametros["etq_colunas_espacamento"]), UnitType.Cm);
+                    report.PageSettings.Margins.Top = new Unit(Convert.ToSingle(etq_parametros["etq_margem_superior"]), UnitType.Cm);
+                    report.PageSettings.Margins.Left = new Unit(Convert.ToSingle(etq_parametros["etq_margem_esquerda"]), UnitType.Cm);
+                    report.PageSettings.Margins.Bottom = new Unit(0, UnitType.Cm);
+                    report.PageSettings.Margins.Right = new Unit(0, UnitType.Cm);
+                    report.PageSettings.PaperKind = System.Drawing.Printing.PaperKind.Custom;
+                    report.PageSettings.PaperSize = new SizeU(new Unit(Convert.ToSingle(etq_parametros["etq_folha_largura"]), UnitType.Cm),
+                     new Unit(Convert.ToSingle(etq_parametros["etq_folha_altura"]), UnitType.Cm));
+                }
             }
             report.DataSource = dataSource;
 

@@ -132,9 +132,10 @@ namespace Weltelin.ERP.NFE.Starter
                 }
             }
             //Valores aceitos do XMOTIVO 135 Evento registrado e vinculado a NF-e, 136 Evento registrado, mas não vinculado a NF-e e 155 Cancelamento Homologado fora de Prazo
-            if (cStat.InnerText != "135" && cStat.InnerText != "136" && cStat.InnerText != "155")
+            if (cStat?.InnerText != "135" && cStat?.InnerText != "136" && cStat?.InnerText != "155")
             {
-                throw new System.ArgumentException(xMotivo?.InnerText);
+                // Sem infEvento (lote rejeitado), o motivo é o do lote
+                throw new System.ArgumentException(xMotivo?.InnerText ?? xDocRetorno.GetElementsByTagName("xMotivo")[0]?.InnerText);
             }
 
             GravarXML(chaveAcesso, xmlConteudo);

@@ -102,7 +102,7 @@ namespace Weltelin.ERP.NFE.Starter
             string BytesLogo = (!string.IsNullOrEmpty(retornoParam[12])) ? Encoding.UTF8.GetString(ConverterBytes(retornoParam[12])) : string.Empty;
             int conexao_id = Convert.ToInt32(retornoParam[13]);
             string CertificadoSerial = retornoParam[14];
-            bool UtilizarTSL = string.Empty + retornoParam[15] == "True";
+            bool UtilizarTSL = retornoParam.Length > 15 && retornoParam[15] == "True";
 
             GravarXML(chaveAcesso, conteudoNfe);
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
@@ -227,6 +227,7 @@ namespace Weltelin.ERP.NFE.Starter
                         }
                         store.Close();
                     }
+                    GravarXML(chaveAcesso, conteudoNfe);
                     outXDoc = new XmlDocument();
                     outXDoc.LoadXml(conteudoRetorno);
 

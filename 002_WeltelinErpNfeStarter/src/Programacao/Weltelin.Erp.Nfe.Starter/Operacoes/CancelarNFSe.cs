@@ -326,7 +326,7 @@ namespace Weltelin.ERP.NFE.Starter
                     }
                 }
             }
-            if (Sucesso.InnerText.Equals("false", StringComparison.OrdinalIgnoreCase))
+            if (Sucesso == null || Sucesso.InnerText.Equals("false", StringComparison.OrdinalIgnoreCase))
             {
                 throw new Exception(Erro);
             }
@@ -446,7 +446,7 @@ namespace Weltelin.ERP.NFE.Starter
                     SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13
                 };
                 httpClientHandler.ClientCertificates.Add(certificado);
-                HttpClient httpClient = new HttpClient(httpClientHandler);
+                using HttpClient httpClient = new HttpClient(httpClientHandler);
                 Log.Debug("Enviando evento para SEFIN: {0}", conteudoMensagem);
                 HttpResponseMessage response = httpClient.PostAsync(urlEnvio + "/nfse/" + chaveAcesso + "/eventos", content).Result;
                 string conteudoResposta = response.Content.ReadAsStringAsync().Result;
