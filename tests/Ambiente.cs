@@ -31,12 +31,13 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
                 Thread.Sleep(200);
         }
 
-        public static async Task<string> Chamar(string rotaEConsulta)
+        /// <summary>GET no listener (o do programa iniciado aqui, ou o dado); erro de HTTP volta como texto.</summary>
+        public static async Task<string> Chamar(string rotaEConsulta, string listener = Listener)
         {
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
-                return await http.GetStringAsync(Listener + rotaEConsulta);
+                return await http.GetStringAsync(listener + rotaEConsulta);
             }
             catch (HttpRequestException ex)
             {

@@ -32,7 +32,7 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
             var programa = Process.Start(new ProcessStartInfo("mono", "Weltelin.Erp.Nfe.Starter.exe") { WorkingDirectory = pasta, UseShellExecute = false });
             try
             {
-                for (int i = 0; i < 100 && !(await Chamar8086()).StartsWith("ERRO"); i++)
+                for (int i = 0; i < 100 && !(await Ambiente.Chamar("Nenhuma", "http://localhost:8086/")).StartsWith("ERRO"); i++)
                     await Task.Delay(200);
 
                 // A emissão da NFS-e nacional espera 5 s antes de responder; o ERP desconecta antes
@@ -46,24 +46,11 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
                 await Task.Delay(8000);
 
                 Assert.False(programa.HasExited);
-                Assert.Equal("ERRO: Operação 'Nenhuma' não encontrada", await Chamar8086());
+                Assert.Equal("ERRO: Operação 'Nenhuma' não encontrada", await Ambiente.Chamar("Nenhuma", "http://localhost:8086/"));
             }
             finally
             {
                 if (!programa.HasExited) programa.Kill();
-            }
-        }
-
-        private static async Task<string> Chamar8086()
-        {
-            try
-            {
-                using var http = new System.Net.Http.HttpClient();
-                return await http.GetStringAsync("http://localhost:8086/Nenhuma");
-            }
-            catch (System.Net.Http.HttpRequestException ex)
-            {
-                return ex.Message;
             }
         }
     }
