@@ -25,7 +25,7 @@ namespace Weltelin.Erp.Nfe.Starter.Tests
         }
 
         [Fact]
-        public void ClienteDo001Part_AbreSessaoEExecutaServico()
+        public void ClienteDoServicoCliente_AbreSessaoEExecutaServico()
         {
             var cliente = Weltelin.Engine.ServicoCliente.EngServicoFactory.Create();
 
