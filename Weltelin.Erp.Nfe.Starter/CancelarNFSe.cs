@@ -75,7 +75,7 @@ namespace Weltelin.ERP.NFE.Starter
             byte[] dados = ConverterBytes(retornoERP.MensagemRetorno);
             string retorno = Encoding.UTF8.GetString(dados);
             // Retorna do ERP no formato:
-            // idEvento;chaveAcesso;nft_id;municipio_url;valorEmByte;versao;xmlDados;layout;login;password;nameSpace;certificado;versaoSchema
+            // idEvento;chaveAcesso;nft_id;municipio_url;xmlCancelamento;versao;xmlDados;layout;login;password;nameSpace;certificado;versaoSchema
             string[] vetor = retorno.Split(';');
             if (vetor.Length < 13)
             {
@@ -85,7 +85,7 @@ namespace Weltelin.ERP.NFE.Starter
             string chaveAcesso = vetor[1];
             int nft_id = Convert.ToInt32(vetor[2]);
             string municipio_url = vetor[3];
-            string valorEmByte = Encoding.UTF8.GetString(ConverterBytes(vetor[4]));
+            string xmlCancelamento = Encoding.UTF8.GetString(ConverterBytes(vetor[4]));
             string versao = vetor[5];
             string xmlDados = vetor[6];
             string layout = vetor[7];
@@ -97,7 +97,7 @@ namespace Weltelin.ERP.NFE.Starter
 
             string retornoXML = string.Empty;
 
-            GravarXML(idEvento, valorEmByte);
+            GravarXML(idEvento, xmlCancelamento);
 
             if (layout == "101")
             {
@@ -105,22 +105,22 @@ namespace Weltelin.ERP.NFE.Starter
                 using (X509Store Store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     Store.Open(OpenFlags.OpenExistingOnly);
-                    (X509Certificate2 certificadoAssinatura, string certificadoUtilizadoNome) = CertUtils.ObterCertificado(certificado, Store, true);
+                    (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(certificado, Store, true);
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.PreserveWhitespace = false;
-                    xmlDoc.LoadXml(valorEmByte);
+                    xmlDoc.LoadXml(xmlCancelamento);
                     string innerTextAssinatura = xmlDoc.GetElementsByTagName("AssinaturaCancelamento")[0].InnerText;
-                    byte[] providerrgbKeyValue = Convert.FromBase64String(innerTextAssinatura);
-                    providerrgbKeyValue = CertUtils.AssinarHashPMSP(providerrgbKeyValue, certificadoAssinatura);
+                    byte[] hashAssinatura = Convert.FromBase64String(innerTextAssinatura);
+                    hashAssinatura = CertUtils.AssinarHashPMSP(hashAssinatura, certificadoAssinatura);
                     if (!retornoERP.Sucesso)
                     {
                         Store.Close();
                         throw new ArgumentException(retornoERP.MensagemRetorno);
                     }
                     Store.Close();
-                    innerTextAssinatura = Convert.ToBase64String(providerrgbKeyValue);
+                    innerTextAssinatura = Convert.ToBase64String(hashAssinatura);
                     xmlDoc.GetElementsByTagName("AssinaturaCancelamento")[0].InnerText = innerTextAssinatura;
-                    valorEmByte = xmlDoc.OuterXml;
+                    xmlCancelamento = xmlDoc.OuterXml;
                 }
             }
 
@@ -128,14 +128,14 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store Store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 Store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoAssinatura, string certificadoUtilizadoNome) = CertUtils.ObterCertificado(certificado, Store, false);
+                (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(certificado, Store, false);
                 switch (layout)
                 {
                     case "100":
-                        (retornoERP, valorEmByte) = AssinarXmlNFSeNacional(valorEmByte, idEvento, certificadoAssinatura);
+                        (retornoERP, xmlCancelamento) = AssinarXmlNFSeNacional(xmlCancelamento, idEvento, certificadoAssinatura);
                         break;
                     case "101":
-                        (retornoERP, valorEmByte) = AssinarXmlPMSP(valorEmByte, "", certificadoAssinatura);
+                        (retornoERP, xmlCancelamento) = AssinarXmlPMSP(xmlCancelamento, "", certificadoAssinatura);
                         break;
                     default:
                         throw new ArgumentException("Layout " + layout + " não suportado");
@@ -153,16 +153,16 @@ namespace Weltelin.ERP.NFE.Starter
             {
 
                 Store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoAssinatura, string certificadoUtilizadoNome) = CertUtils.ObterCertificado(certificado, Store, false);
+                (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(certificado, Store, false);
                 switch (layout)
                 {
                     case "100":
                         // Envia a NFSE para a SEFIN
-                        (retornoERP, respNFSE) = EnviarEventoSefin(municipio_url, empresa, versaoSchema, valorEmByte, idEvento, certificadoAssinatura);
+                        (retornoERP, respNFSE) = EnviarEventoSefin(municipio_url, empresa, versaoSchema, xmlCancelamento, idEvento, certificadoAssinatura);
                         break;
                     case "101":
                         // Envia a NFSE para a PMSP
-                        (retornoERP, retornoXML) = EnviarCancelamentoPMSP(municipio_url, empresa, versaoSchema, valorEmByte, nameSpace, idEvento, certificadoAssinatura);
+                        (retornoERP, retornoXML) = EnviarCancelamentoPMSP(municipio_url, empresa, versaoSchema, xmlCancelamento, nameSpace, idEvento, certificadoAssinatura);
                         break;
                     default:
                         throw new ArgumentException("Layout " + layout + " não suportado");
@@ -177,7 +177,7 @@ namespace Weltelin.ERP.NFE.Starter
 
             // Empacota o retorno
             if (layout == "101")
-                retornoXML = CertUtils.EmpacotarEventoNfe(valorEmByte, retornoXML);
+                retornoXML = CertUtils.EmpacotarEventoNfe(xmlCancelamento, retornoXML);
 
             // Grava o XML de retorno
             GravarXML(idEvento + "-ret", retornoXML);
@@ -220,7 +220,7 @@ namespace Weltelin.ERP.NFE.Starter
                 using (X509Store Store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     Store.Open(OpenFlags.OpenExistingOnly);
-                    (X509Certificate2 certificadoAssinatura, string certificadoUtilizadoNome) = CertUtils.ObterCertificado(certificado, Store, false);
+                    (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(certificado, Store, false);
                     imagemDanfse = Utils.ObterDANFSe(tpAmbiente, chaveNFSe, certificadoAssinatura);
                     Store.Close();
                 }

@@ -70,8 +70,8 @@ namespace Weltelin.ERP.NFE.Starter
             {
                 throw new ArgumentException(engServicoRetorno.MensagemRetorno);
             }
-            byte[] hExtrairPars = ConverterBytes(engServicoRetorno.MensagemRetorno);
-            string parametros = Encoding.UTF8.GetString(hExtrairPars);
+            byte[] bytesParametros = ConverterBytes(engServicoRetorno.MensagemRetorno);
+            string parametros = Encoding.UTF8.GetString(bytesParametros);
             string[] dados = parametros.Split(';');
             if (dados.Length < 6)
             {
@@ -89,7 +89,7 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoAssinatura, string msgErro) = CertUtils.ObterCertificado(cnpj_certificado, store, true);
+                (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(cnpj_certificado, store, true);
                 (engServicoRetorno, xml_conteudo) = AssinarXml(xml_conteudo, chaveAcesso, certificadoAssinatura);
                 if (!engServicoRetorno.Sucesso)
                 {
@@ -100,8 +100,8 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoModal, string msgErro) = CertUtils.ObterCertificado(cnpj_certificado, store, false);
-                (engServicoRetorno, xmlRetorno) = EnviarEventoSefaz(url_envio, empresa, xml_conteudo, chaveAcesso, certificadoModal);
+                (X509Certificate2 certificadoEnvio, string msgVencimento) = CertUtils.ObterCertificado(cnpj_certificado, store, false);
+                (engServicoRetorno, xmlRetorno) = EnviarEventoSefaz(url_envio, empresa, xml_conteudo, chaveAcesso, certificadoEnvio);
                 if (!engServicoRetorno.Sucesso)
                 {
                     throw new ArgumentException(engServicoRetorno.MensagemRetorno);

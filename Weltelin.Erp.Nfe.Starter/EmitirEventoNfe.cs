@@ -69,7 +69,7 @@ namespace Weltelin.ERP.NFE.Starter
             }
 
             string urlEnvioEvento = dadosRetorno[0];
-            string clientId = dadosRetorno[1];
+            string cnpjCertificado = dadosRetorno[1];
             string chaveAcesso = dadosRetorno[2];
             string xmlConteudo = Encoding.UTF8.GetString(Convert.FromBase64String(dadosRetorno[3]));
             string tagAssinar = dadosRetorno[4];
@@ -80,7 +80,7 @@ namespace Weltelin.ERP.NFE.Starter
             using (var store = new X509Store("MY", StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (var certificadoAssinaturaA3, _) = CertUtils.ObterCertificado(clientId, store, true);
+                (var certificadoAssinaturaA3, _) = CertUtils.ObterCertificado(cnpjCertificado, store, true);
                 (ret, xmlConteudo) = AssinarXml(xmlConteudo, chaveAcesso, certificadoAssinaturaA3);
 
                 if (!ret.Sucesso)
@@ -93,7 +93,7 @@ namespace Weltelin.ERP.NFE.Starter
             using (var store = new X509Store("MY", StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (var certificadoCliente, _ ) = CertUtils.ObterCertificado(clientId, store);
+                (var certificadoCliente, _ ) = CertUtils.ObterCertificado(cnpjCertificado, store);
                 (ret, xmlRetornoEventoSefaz) = EnviarEventoSefaz(urlEnvioEvento, empresa, xmlConteudo, chaveAcesso, certificadoCliente);
                 if (!ret.Sucesso)
                 {

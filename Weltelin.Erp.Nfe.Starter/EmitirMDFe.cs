@@ -73,13 +73,13 @@ namespace Weltelin.ERP.NFE.Starter
 
             string[] dados = engServicoRetorno.MensagemRetorno.Split(';');
             int configuracao_tp = Convert.ToInt32(dados[0]);
-            string numero_serie_certificado = dados[1];
+            string cnpj_certificado = dados[1];
             chaveAcesso = dados[2];
             xml_conteudo = dados[3];
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoAssinatura, string msgErro) = CertUtils.ObterCertificado(numero_serie_certificado, store, true);
+                (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(cnpj_certificado, store, true);
                 (engServicoRetorno, xml_conteudo) = AssinarMdfeXml(xml_conteudo, chaveAcesso, certificadoAssinatura);
                 if (!engServicoRetorno.Sucesso)
                 {
@@ -91,9 +91,9 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoModal, string msgErro) = CertUtils.ObterCertificado(numero_serie_certificado, store, false);
+                (X509Certificate2 certificadoEnvio, string msgVencimento) = CertUtils.ObterCertificado(cnpj_certificado, store, false);
                 string xmlRetorno = string.Empty;
-                (engServicoRetorno, xmlRetorno) = EnviarMdfe(configuracao_tp, empresa, xml_conteudo, chaveAcesso, certificadoModal);
+                (engServicoRetorno, xmlRetorno) = EnviarMdfe(configuracao_tp, empresa, xml_conteudo, chaveAcesso, certificadoEnvio);
                 if (!engServicoRetorno.Sucesso)
                 {
                     store.Close();

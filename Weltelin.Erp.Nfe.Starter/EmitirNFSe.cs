@@ -80,7 +80,7 @@ namespace Weltelin.ERP.NFE.Starter
 
             string xmlRpsLote = ASCIIEncoding.UTF8.GetString(ConverterBytes(mensagemSplit[0]));
             var idElemento = mensagemSplit[1];
-            int vdaID = Convert.ToInt32(mensagemSplit[2]);
+            int nfe_id = Convert.ToInt32(mensagemSplit[2]);
             string urlEnvio = mensagemSplit[3];
             string certificado = mensagemSplit[9];
             string senhaCert = mensagemSplit[5];
@@ -95,7 +95,7 @@ namespace Weltelin.ERP.NFE.Starter
             string layout = mensagemSplit[10];
             string versaoString = mensagemSplit[11];
             string idCodigoIbge = mensagemSplit[7];
-            string id = mensagemSplit[13];
+            string tpAmbiente = mensagemSplit[13];
             GravarXML(idElemento, xmlRpsLote);
 
             //Assinar xml da nfse com certificado de pessoa jurídica e de pessoa física
@@ -252,7 +252,7 @@ namespace Weltelin.ERP.NFE.Starter
                     var cert = tupleCert.certificado;
                     var certNumeroSerie = tupleCert.certificado.SerialNumber;
 
-                    danfeImagem = Utils.ObterDANFSe(id, idElemento, cert);
+                    danfeImagem = Utils.ObterDANFSe(tpAmbiente, idElemento, cert);
                     store.Close();
                 }
             }
@@ -260,7 +260,7 @@ namespace Weltelin.ERP.NFE.Starter
             //Grava Protocolo
             servico = "ErpNotaFiscal;GravarProtocolo";
             pars = new NameValueCollection();
-            pars["nfe_id"] = vdaID.ToString();
+            pars["nfe_id"] = nfe_id.ToString();
             pars["nfe_xml"] = xmlRpsLote;
             pars["nfe_situacao"] = codigo.ToString();
             pars["nfe_situacao_complemento"] = codigoRetorno;

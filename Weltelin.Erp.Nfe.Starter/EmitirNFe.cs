@@ -92,7 +92,7 @@ namespace Weltelin.ERP.NFE.Starter
             string chaveAcesso = retornoParam[1];
             int nfe_id = Convert.ToInt32(retornoParam[2]);
             string UrlEnvio = retornoParam[3];
-            string UrlCartaCorrecao = retornoParam[4];
+            string UrlRetAutorizacao = retornoParam[4];
             string UrlAcessoFisco = retornoParam[5];
             string UrlAcessoConsulta = retornoParam[6];
             string TipoAmbiente = retornoParam[7];
@@ -101,14 +101,14 @@ namespace Weltelin.ERP.NFE.Starter
             string NomeLogo = (!string.IsNullOrEmpty(retornoParam[10])) ? Encoding.UTF8.GetString(ConverterBytes(retornoParam[10])) : string.Empty;
             string BytesLogo = (!string.IsNullOrEmpty(retornoParam[12])) ? Encoding.UTF8.GetString(ConverterBytes(retornoParam[12])) : string.Empty;
             int conexao_id = Convert.ToInt32(retornoParam[13]);
-            string CertificadoSerial = retornoParam[14];
-            bool UtilizarTSL = retornoParam.Length > 15 && retornoParam[15] == "True";
+            string CnpjCertificado = retornoParam[14];
+            bool UtilizarTLS = retornoParam.Length > 15 && retornoParam[15] == "True";
 
             GravarXML(chaveAcesso, conteudoNfe);
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoAssinatura, string erro) = CertUtils.ObterCertificado(CertificadoSerial, store, true);
+                (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(CnpjCertificado, store, true);
                 (resultado, conteudoNfe) = AssinarNfeXml(conteudoNfe, chaveAcesso, certificadoAssinatura);
                 if (!resultado.Sucesso)
                 {
@@ -136,7 +136,7 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                (X509Certificate2 certificadoAssinatura, string erro) = CertUtils.ObterCertificado(CertificadoSerial, store, false);
+                (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(CnpjCertificado, store, false);
                 (resultado, conteudoRetorno) = EnviarNfeSEFAZ(UrlEnvio, empresa, conteudoNfe, chaveAcesso, soapAction, certificadoAssinatura);
                 if (!resultado.Sucesso)
                 {
@@ -218,8 +218,8 @@ namespace Weltelin.ERP.NFE.Starter
                     using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                     {
                         store.Open(OpenFlags.OpenExistingOnly);
-                        (X509Certificate2 certificadoAssinatura, string erro) = CertUtils.ObterCertificado(CertificadoSerial, store, false);
-                        (resultado, conteudoRetorno) = EnviarNfeSEFAZ(UrlCartaCorrecao, empresa, conteudoConsultaStatusXml.ToString(), chaveAcesso, soapAction, certificadoAssinatura);
+                        (X509Certificate2 certificadoAssinatura, string msgVencimento) = CertUtils.ObterCertificado(CnpjCertificado, store, false);
+                        (resultado, conteudoRetorno) = EnviarNfeSEFAZ(UrlRetAutorizacao, empresa, conteudoConsultaStatusXml.ToString(), chaveAcesso, soapAction, certificadoAssinatura);
                         if (!resultado.Sucesso)
                         {
                             store.Close();

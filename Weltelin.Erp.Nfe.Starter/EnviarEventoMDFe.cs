@@ -67,10 +67,10 @@ namespace Weltelin.ERP.NFE.Starter
 
             // Carrega as informações de retorno.
             string[] infoRetorno = retorno.MensagemRetorno.Split(';');
-            int codigoMotivo = Convert.ToInt32(infoRetorno[0]);
+            int configuracao_tp = Convert.ToInt32(infoRetorno[0]);
             long mde_id = Convert.ToInt64(infoRetorno[1]);
             int mde_evento = Convert.ToInt32(infoRetorno[2]);
-            string thumbprint = infoRetorno[3];
+            string cnpj_certificado = infoRetorno[3];
             string mde_id_evento = infoRetorno[4];
             string xml_conteudo = infoRetorno[5];
 
@@ -78,7 +78,7 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 x509Store.Open(OpenFlags.OpenExistingOnly);
-                var certificado = CertUtils.ObterCertificado(thumbprint, x509Store, true);
+                var certificado = CertUtils.ObterCertificado(cnpj_certificado, x509Store, true);
 
                 (retorno, xml_conteudo) = AssinarMdfeXml(xml_conteudo, mde_id_evento, certificado.certificado);
 
@@ -95,10 +95,10 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 x509Store.Open(OpenFlags.OpenExistingOnly);
-                var certificado = CertUtils.ObterCertificado(thumbprint, x509Store, false);
+                var certificado = CertUtils.ObterCertificado(cnpj_certificado, x509Store, false);
 
                 string xml_retorno = string.Empty;
-                (retorno, xml_retorno) = EnviarEventoMdfe(codigoMotivo, empresa, xml_conteudo, mde_id_evento, certificado.certificado);
+                (retorno, xml_retorno) = EnviarEventoMdfe(configuracao_tp, empresa, xml_conteudo, mde_id_evento, certificado.certificado);
 
                 if (!retorno.Sucesso)
                 {
@@ -179,7 +179,7 @@ namespace Weltelin.ERP.NFE.Starter
             if (configuracaoTp == 17672) svc_recepcaoMdfe = "https://mdfe-homologacao.svrs.rs.gov.br/ws/MDFeRecepcaoEvento/MDFeRecepcaoEvento.asmx";
             svc_recepcaoMdfe = System.Configuration.ConfigurationManager.AppSettings["MDFeRecepcaoEvento"] ?? svc_recepcaoMdfe;
 
-            var soapEnvVenda = string.Empty;
+            var soapEnvelope = string.Empty;
 
             MemoryStream memstm = new MemoryStream();
             var namespaceMdfe = @"http://www.portalfiscal.inf.br/mdfe/wsdl/MDFeRecepcaoEvento";
@@ -212,11 +212,11 @@ namespace Weltelin.ERP.NFE.Starter
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(memstm, Encoding.UTF8, true);
                     memstm.Seek(0, System.IO.SeekOrigin.Begin);
-                    soapEnvVenda += sr.ReadToEnd();
+                    soapEnvelope += sr.ReadToEnd();
                 }
 
                 xmlMdfeResultado = CertUtils.SoapRequest(empresa, svc_recepcaoMdfe,
-                    soapEnvVenda, certificado,
+                    soapEnvelope, certificado,
                     namespaceMdfe,
                     "application/soap+xml");
             }

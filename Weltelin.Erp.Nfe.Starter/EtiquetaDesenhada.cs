@@ -65,14 +65,14 @@ namespace Weltelin.ERP.NFE.Starter
 
             using (Brush brush = new SolidBrush(Color.Black))
             using (Pen penLinhaContinua = new Pen(Color.Black, 0.5f))
-            using (Pen penLinhaEspossa = new Pen(Color.Black, 1f))
+            using (Pen penLinhaEspessa = new Pen(Color.Black, 1f))
             using (Pen penLinhaContinuaReduzida = new Pen(Color.Black, 0.5f))
-            using (Pen penLinhaEspossaReduzida = new Pen(Color.Black, 1f))
+            using (Pen penLinhaEspessaReduzida = new Pen(Color.Black, 1f))
             {
                 penLinhaContinua.DashStyle = System.Drawing.Drawing2D.DashStyle.Solid;
-                penLinhaEspossa.DashStyle = System.Drawing.Drawing2D.DashStyle.Solid;
+                penLinhaEspessa.DashStyle = System.Drawing.Drawing2D.DashStyle.Solid;
                 penLinhaContinuaReduzida.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
-                penLinhaEspossaReduzida.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
+                penLinhaEspessaReduzida.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
 
                 foreach (DataRow row in EtiquetaCampos.Rows)
                 {
@@ -115,14 +115,14 @@ namespace Weltelin.ERP.NFE.Starter
                             case 4: // Desenho - Linha Cheia
                                 e.Graphics.DrawRectangle(penLinhaContinua, rect);
                                 break;
-                            case 5: // Desenho - Linha Espossa
-                                e.Graphics.DrawRectangle(penLinhaEspossa, rect);
+                            case 5: // Desenho - Linha Espessa
+                                e.Graphics.DrawRectangle(penLinhaEspessa, rect);
                                 break;
                             case 6: // Desenho - Linha Cheia Reduzida
                                 e.Graphics.DrawRectangle(penLinhaContinuaReduzida, rect);
                                 break;
-                            case 7: // Desenho - Linha Espossa Reduzida
-                                e.Graphics.DrawRectangle(penLinhaEspossaReduzida, rect);
+                            case 7: // Desenho - Linha Espessa Reduzida
+                                e.Graphics.DrawRectangle(penLinhaEspessaReduzida, rect);
                                 break;
                             default:
                                 break;
