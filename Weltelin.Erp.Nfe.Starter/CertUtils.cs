@@ -53,10 +53,8 @@ namespace Weltelin.ERP.NFE.Starter
             RSAPKCS1SignatureFormatter Formatter = new(certificado.GetRSAPrivateKey());
             SHA1CryptoServiceProvider Sha1 = new();
 
-            byte[] Signature = null;
-
             // A hash do texto da assinatura sempre será em SHA1
-            Signature = Sha1.ComputeHash(Value);
+            byte[] Signature = Sha1.ComputeHash(Value);
 
             // Se estiver utilizando o padrão RsaCryptoServiceProvider, o algoritmo SHA1 será aceito. Porem, o ideal é utilizar
             // o Advanced Encryption Standard.
@@ -253,7 +251,7 @@ namespace Weltelin.ERP.NFE.Starter
                 elem.AppendChild(xmlSignature);
             }
 
-            xmlb64 = xDoc?.InnerXml;
+            xmlb64 = xDoc.InnerXml;
             xmlb64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlb64));
 
             return (true, xmlb64);

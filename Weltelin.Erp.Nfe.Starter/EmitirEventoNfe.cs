@@ -11,7 +11,6 @@ using System.Xml;
 using System.Linq;
 using System.Security.Cryptography;
 using Weltelin.ERP.NFE.Starter;
-using System.Runtime.Remoting.Contexts;
 using Serilog;
 
 namespace Weltelin.ERP.NFE.Starter

@@ -47,10 +47,10 @@ namespace Weltelin.ERP.NFE.Starter
 
                 retorno = ex.Message;
                 Log.Error(ex, "Erro ao emitir NFSe: {0}", retorno);
-                return ASCIIEncoding.UTF8.GetBytes("ERRO: " + retorno);
+                return Encoding.UTF8.GetBytes("ERRO: " + retorno);
             }
 
-            return ASCIIEncoding.UTF8.GetBytes(retorno);
+            return Encoding.UTF8.GetBytes(retorno);
         }
 
         EngServicoRetorno EnviarNfse(string urlWeltelin, int empresa, long vda_id, string usuario, string eng_session_id)
@@ -70,7 +70,7 @@ namespace Weltelin.ERP.NFE.Starter
             }
 
             byte[] infoNfse = ConverterBytes(EngRetorno.MensagemRetorno);
-            string mensagem = ASCIIEncoding.UTF8.GetString(infoNfse);
+            string mensagem = Encoding.UTF8.GetString(infoNfse);
 
             string[] mensagemSplit = mensagem.Split(';');
             if (mensagemSplit.Length < 14)
@@ -78,7 +78,7 @@ namespace Weltelin.ERP.NFE.Starter
                 throw new ArgumentException("Dados da NFE não foram recebidos corretamente do ERP");
             }
 
-            string xmlRpsLote = ASCIIEncoding.UTF8.GetString(ConverterBytes(mensagemSplit[0]));
+            string xmlRpsLote = Encoding.UTF8.GetString(ConverterBytes(mensagemSplit[0]));
             var idElemento = mensagemSplit[1];
             int nfe_id = Convert.ToInt32(mensagemSplit[2]);
             string urlEnvio = mensagemSplit[3];
@@ -89,7 +89,7 @@ namespace Weltelin.ERP.NFE.Starter
             string acaoRetorno = string.Empty;
             if (!string.IsNullOrEmpty(mensagemSplit[8]))
             {
-                acaoRetorno = ASCIIEncoding.UTF8.GetString(ConverterBytes(mensagemSplit[8]));
+                acaoRetorno = Encoding.UTF8.GetString(ConverterBytes(mensagemSplit[8]));
             }
             string nfe_pre_id = mensagemSplit[4];
             string layout = mensagemSplit[10];
@@ -104,9 +104,7 @@ namespace Weltelin.ERP.NFE.Starter
                 using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.OpenExistingOnly);
-                    var tupleCertPJ = CertUtils.ObterCertificado(certificado, store, false);
-                    var certificadoPessoaJuridica = tupleCertPJ.certificado;
-                    var certNumeroSerie = tupleCertPJ.certificado.SerialNumber;
+                    var certificadoPessoaJuridica = CertUtils.ObterCertificado(certificado, store, false).certificado;
 
                     XmlDocument xmlDocumentPJ = new XmlDocument();
                     xmlDocumentPJ.PreserveWhitespace = false;
@@ -132,21 +130,15 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                var tupleCert = CertUtils.ObterCertificado(certificado, store, true);
-                var cert = tupleCert.certificado;
-                var certNumeroSerie = tupleCert.certificado.SerialNumber;
+                var cert = CertUtils.ObterCertificado(certificado, store, true).certificado;
 
                 switch (layout)
                 {
                     case "100":
-                        (EngServicoRetorno EngRetorno, string xmlConteudo) dadosAssinadosN = AssinarNfseXml(xmlRpsLote, "infDPS", idElemento, cert);
-                        EngRetorno = dadosAssinadosN.EngRetorno;
-                        xmlRpsLote = dadosAssinadosN.xmlConteudo;
+                        (EngRetorno, xmlRpsLote) = AssinarNfseXml(xmlRpsLote, "infDPS", idElemento, cert);
                         break;
                     case "101":
-                        (EngServicoRetorno EngRetorno, string xmlConteudo) dadosAssinadosP = AssinarNfseXml(xmlRpsLote, "PedidoEnvioLoteRPS", string.Empty, cert);
-                        EngRetorno = dadosAssinadosP.EngRetorno;
-                        xmlRpsLote = dadosAssinadosP.xmlConteudo;
+                        (EngRetorno, xmlRpsLote) = AssinarNfseXml(xmlRpsLote, "PedidoEnvioLoteRPS", string.Empty, cert);
                         break;
                     default:
                         throw new ArgumentException("Layout " + layout + " não suportado");
@@ -181,21 +173,15 @@ namespace Weltelin.ERP.NFE.Starter
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                var tupleCert = CertUtils.ObterCertificado(certificado, store, false);
-                var cert = tupleCert.certificado;
-                var certNumeroSerie = tupleCert.certificado.SerialNumber;
+                var cert = CertUtils.ObterCertificado(certificado, store, false).certificado;
 
                 switch (layout)
                 {
                     case "100":
-                        (EngServicoRetorno EngRetorno, NFSePostResponse retornoNacional) dadosEnviadosN = EnviarNfseNacional(urlEnvio, empresa, versao, xmlRpsLote, idElemento, acaoEnvio, cert);
-                        EngRetorno = dadosEnviadosN.EngRetorno;
-                        retornoNacional = dadosEnviadosN.retornoNacional;
+                        (EngRetorno, retornoNacional) = EnviarNfseNacional(urlEnvio, empresa, versao, xmlRpsLote, idElemento, acaoEnvio, cert);
                         break;
                     case "101":
-                        (EngServicoRetorno EngRetorno, string retorno) dadosEnviadosP = EnviarNfsePMSP(urlEnvio, empresa, versao, xmlRpsLote, idElemento, acaoEnvio, cert);
-                        EngRetorno = dadosEnviadosP.EngRetorno;
-                        retorno = dadosEnviadosP.retorno;
+                        (EngRetorno, retorno) = EnviarNfsePMSP(urlEnvio, empresa, versao, xmlRpsLote, idElemento, acaoEnvio, cert);
                         break;
                     default:
                         throw new ArgumentException("Layout " + layout + " não suportado");
@@ -221,20 +207,10 @@ namespace Weltelin.ERP.NFE.Starter
             switch (layout)
             {
                 case "100":
-                    (int codigo, string codigoRetorno, int numeroNota, string pi, string idElemento, string retorno) dadosTratadosN = TratarRetornoSefin(retornoNacional);
-                    codigo = dadosTratadosN.codigo;
-                    codigoRetorno = dadosTratadosN.codigoRetorno;
-                    numeroNota = dadosTratadosN.numeroNota;
-                    pi = dadosTratadosN.pi;
-                    idElemento = dadosTratadosN.idElemento;
-                    retorno = dadosTratadosN.retorno;
+                    (codigo, codigoRetorno, numeroNota, pi, idElemento, retorno) = TratarRetornoSefin(retornoNacional);
                     break;
                 case "101":
-                    (int codigo, string codigoRetorno, int numeroNota, string pi) dadosTratadosP = TratarRetornoPMSP(retorno);
-                    codigo = dadosTratadosP.codigo;
-                    codigoRetorno = dadosTratadosP.codigoRetorno;
-                    numeroNota = dadosTratadosP.numeroNota;
-                    pi = dadosTratadosP.pi;
+                    (codigo, codigoRetorno, numeroNota, pi) = TratarRetornoPMSP(retorno);
                     break;
                 default:
                     throw new ArgumentException("Layout " + layout + " não suportado");
@@ -248,9 +224,7 @@ namespace Weltelin.ERP.NFE.Starter
                 using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.OpenExistingOnly);
-                    var tupleCert = CertUtils.ObterCertificado(certificado, store, false);
-                    var cert = tupleCert.certificado;
-                    var certNumeroSerie = tupleCert.certificado.SerialNumber;
+                    var cert = CertUtils.ObterCertificado(certificado, store, false).certificado;
 
                     danfeImagem = Utils.ObterDANFSe(tpAmbiente, idElemento, cert);
                     store.Close();
@@ -288,9 +262,9 @@ namespace Weltelin.ERP.NFE.Starter
 
         private (int codigo, string codigoRetorno, int numeroNota, string pi, string idElemento, string retorno) TratarRetornoSefin(NFSePostResponse retorno)
         {
-            byte[] convertido = System.Convert.FromBase64String(retorno.NfseXmlGZipB64);
+            byte[] convertido = Convert.FromBase64String(retorno.NfseXmlGZipB64);
             byte[] convertidoDecoded = Utils.GZipDecompress(convertido);
-            var nfseRetornoRaw = ASCIIEncoding.UTF8.GetString(convertidoDecoded);
+            var nfseRetornoRaw = Encoding.UTF8.GetString(convertidoDecoded);
             var numeroPI = retorno.IdDps;
             var numeroIdElemento = retorno.ChaveAcesso;
             var numeroNota = 0;
@@ -418,9 +392,7 @@ namespace Weltelin.ERP.NFE.Starter
 
             string xmlBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlConteudo));
 
-            (bool assinado, string xmlBase64) dadosAssinado = CertUtils.AssinarXml(xmlBase64, certificadoAssinatura, tagAssinar, chaveAcesso);
-            assinado = dadosAssinado.assinado;
-            xmlBase64 = dadosAssinado.xmlBase64;
+            (assinado, xmlBase64) = CertUtils.AssinarXml(xmlBase64, certificadoAssinatura, tagAssinar, chaveAcesso);
 
             if (!assinado)
             {

@@ -444,14 +444,13 @@ namespace Weltelin.ERP.NFE.Starter
         }
         private void GravarXML (string chaveAcesso, string xmlConteudo)
         {
-            string conteudo = xmlConteudo;
             string pastaArquivos = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Weltelin Erp", "NFe");
             if (!Directory.Exists(pastaArquivos))
             {
                 Directory.CreateDirectory(pastaArquivos);
             }
-            File.WriteAllText(Path.Combine(pastaArquivos, chaveAcesso + ".xml"), conteudo);
+            File.WriteAllText(Path.Combine(pastaArquivos, chaveAcesso + ".xml"), xmlConteudo);
         }
     }
 }

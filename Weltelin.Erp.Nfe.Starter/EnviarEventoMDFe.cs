@@ -114,7 +114,7 @@ namespace Weltelin.ERP.NFE.Starter
                 nvc["mdf_id"] = mdf_id.ToString();
                 nvc["mde_id"] = mde_id.ToString();
                 nvc["mde_evento"] = mde_evento.ToString();
-                nvc["mde_id_evento"] = mde_id_evento.ToString();
+                nvc["mde_id_evento"] = mde_id_evento;
                 nvc["xml_retorno"] = xml_retorno;
 
                 retorno = executor.Execute(urlWeltelin, servico, empresa, eng_session_id, nvc);

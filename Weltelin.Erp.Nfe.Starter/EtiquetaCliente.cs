@@ -35,7 +35,7 @@ namespace Weltelin.ERP.NFE.Starter
 
             //Configura o datasource
             ObjectDataSource objDataSource = new ObjectDataSource();
-            objDataSource.DataSource = retorno.DataSetAssociado; ;
+            objDataSource.DataSource = retorno.DataSetAssociado;
 
             //Ajusta o escalonamento das fontes
             Telerik.Reporting.Report report = EtiquetaCorreios.ObterReport("Weltelin.ERP.NFE.Starter.EtiquetaCliente.trdx");

@@ -93,9 +93,8 @@ namespace Weltelin.ERP.NFE.Starter
 
                 foreach (var item in report.Items)
                 {
-                    if (item is Telerik.Reporting.DetailSection)
+                    if (item is DetailSection section)
                     {
-                        var section = (Telerik.Reporting.DetailSection)item;
                         section.Height = new Unit(Convert.ToSingle(etq_parametros["etq_altura"]), UnitType.Cm);
                     }
                 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace Weltelin.ERP.NFE.Starter
 {
     using System;
