@@ -374,7 +374,7 @@ namespace Weltelin.ERP.NFE.Starter
             }
             else
             {
-                // overwrite xml con la versione firmata
+                // sobrescreve o xml com a versão assinada
                 xmlConteudo = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(XmlBase64));
             }
 
@@ -394,7 +394,7 @@ namespace Weltelin.ERP.NFE.Starter
             }
             else
             {
-                // overwrite xml con la versione firmata
+                // sobrescreve o xml com a versão assinada
                 xmlConteudo = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(XmlBase64));
             }
 

@@ -190,25 +190,25 @@ namespace Weltelin.ERP.NFE.Starter
 
             try
             {
-                using (XmlTextWriter textEnvelopeNfe = new XmlTextWriter(memstm, Encoding.UTF8))
+                using (XmlTextWriter textEnvelopeMdfe = new XmlTextWriter(memstm, Encoding.UTF8))
                 {
-                    textEnvelopeNfe.WriteStartDocument();
-                    textEnvelopeNfe.WriteStartElement("soap:Envelope");
-                    textEnvelopeNfe.WriteAttributeString("xmlns:soap", @"http://www.w3.org/2003/05/soap-envelope");
-                    textEnvelopeNfe.WriteAttributeString("xmlns:xsi", @"http://www.w3.org/2001/XMLSchema-instance");
-                    textEnvelopeNfe.WriteAttributeString("xmlns:xsd", @"http://www.w3.org/2001/XMLSchema");
-                    textEnvelopeNfe.WriteStartElement("soap:Header");
-                    textEnvelopeNfe.WriteEndElement();
-                    textEnvelopeNfe.WriteStartElement("soap:Body");
-                    textEnvelopeNfe.WriteStartElement("mdfeDadosMsg");
-                    textEnvelopeNfe.WriteAttributeString("xmlns", namespaceMdfe);
+                    textEnvelopeMdfe.WriteStartDocument();
+                    textEnvelopeMdfe.WriteStartElement("soap:Envelope");
+                    textEnvelopeMdfe.WriteAttributeString("xmlns:soap", @"http://www.w3.org/2003/05/soap-envelope");
+                    textEnvelopeMdfe.WriteAttributeString("xmlns:xsi", @"http://www.w3.org/2001/XMLSchema-instance");
+                    textEnvelopeMdfe.WriteAttributeString("xmlns:xsd", @"http://www.w3.org/2001/XMLSchema");
+                    textEnvelopeMdfe.WriteStartElement("soap:Header");
+                    textEnvelopeMdfe.WriteEndElement();
+                    textEnvelopeMdfe.WriteStartElement("soap:Body");
+                    textEnvelopeMdfe.WriteStartElement("mdfeDadosMsg");
+                    textEnvelopeMdfe.WriteAttributeString("xmlns", namespaceMdfe);
 
-                    textEnvelopeNfe.WriteRaw(xmlConteudo);
+                    textEnvelopeMdfe.WriteRaw(xmlConteudo);
 
-                    textEnvelopeNfe.WriteEndElement();
-                    textEnvelopeNfe.WriteEndElement();
-                    textEnvelopeNfe.WriteEndDocument();
-                    textEnvelopeNfe.Flush();
+                    textEnvelopeMdfe.WriteEndElement();
+                    textEnvelopeMdfe.WriteEndElement();
+                    textEnvelopeMdfe.WriteEndDocument();
+                    textEnvelopeMdfe.Flush();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(memstm, Encoding.UTF8, true);
                     memstm.Seek(0, System.IO.SeekOrigin.Begin);

@@ -26,7 +26,7 @@ namespace Weltelin.ERP.NFE.Starter
             base.Dispose(disposing);
         }
 
-        #region IDesignable Members
+        #region Windows Form Designer generated code
         /// <summary>
         /// Required method for Designer support
         /// </summary>
